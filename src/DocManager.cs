@@ -92,9 +92,7 @@ namespace GarneRa
             OfficeDoc doc = new ExcelDoc(_OfficeApp, wb);
             DSDocument dsDoc = _OfficeApp.FindDoc(doc);
             if (dsDoc != null)
-                Application_CommonClose(dsDoc);
-            // Always false, so the close is never cancelled from here, even when OnBeforeClose
-            // asks for it.
+                return Application_CommonClose(dsDoc);
             return false;
         }
 
@@ -176,11 +174,15 @@ namespace GarneRa
         {
             // When "false", DocuShare handling (e.g., message ...) doesn't occur.
             bool bCancel = false;
+            // Kept before OnBeforeClose, which can detach the document and clear its name.
+            string strFullName = dsDoc.FullName;
             dsDoc.OnBeforeClose(ref bCancel);
+            if (bCancel)
+                return bCancel;
 
             dsDoc.RemoveTaskPanes();
 
-            _OfficeApp.RemoveDoc(dsDoc);
+            _OfficeApp.RemoveDoc(strFullName);
             // OfflineMode is read after RemoveDoc, so it depends only on the file path and the
             // discard flag, not on tracking.
             if (dsDoc.OfflineMode)

@@ -41,7 +41,7 @@ namespace GarneRa
 			//
 			// Obtain the UserHandle for this server
 			//
-            string strUserHandle = server.UserHandle;
+            string strUserHandle = server.UserHandle.ToString();
 
             // InitiatePost takes the URI and frame count by reference, so both are boxed into
             // locals first.

@@ -124,6 +124,11 @@ namespace GarneRa
         /// </summary>
         public abstract long SaveAs();
 
+        /// <summary>
+        /// CheckInNew - create a new server document from the open document
+        /// </summary>
+        public virtual long CheckInNew() { return SaveAs(); }
+
         protected static readonly short DSDOC_SERVER_ACCESSINFO = 210;
         protected static readonly short DSDOC_EDITORID = 317;
         protected static readonly short DSDOC_SRCCONTENTLINKID = 318;
