@@ -65,7 +65,7 @@ namespace GarneRa
                         }
 
                         // XmlReader returns true for IsStartElement of an empty element, so check it first.
-                        if (false == reader.IsEmptyElement)
+                        if (reader.NodeType == XmlNodeType.Element && false == reader.IsEmptyElement)
                         {
                             if (reader.Name == "gettasks")
                             {
@@ -101,7 +101,7 @@ namespace GarneRa
                     reader.ReadEndElement();
                     bFoundStatus = true;
                 }
-                else
+                else if (reader.NodeType == XmlNodeType.Element)
                 {
                     reader.Skip();
                 }
@@ -210,6 +210,8 @@ namespace GarneRa
                         }
                         DsrefCollection owners = new DsrefCollection();
                         ParseDsrefs(owners);
+                        // ParseDsrefs stops on </owner>; step past it so the task's end tag comes next.
+                        reader.ReadEndElement();
                         dict.Add("owner", owners);
                     }
                     else

@@ -55,6 +55,8 @@ namespace GarneRa.Tests
                 new XElement("profile", new XAttribute("key", @"DsNsx\MSOfficeDlgApps\Files\POWERPNT.EXE"), new XAttribute("name", "DefaultFileTypes"),
                     new XAttribute("editor", "MS PowerPoint 2007"), new XAttribute("value", "PowerPoint Presentation (*.pptx)"))).Save(settings);
             Environment.SetEnvironmentVariable("GARNERA_CLIENT_SETTINGS", settings);
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.ThreadException += OnThreadException;
             timer.Tick += delegate { AnswerOpenDialog(); };
             timer.Start();
         }
@@ -70,9 +72,27 @@ namespace GarneRa.Tests
         public void Dispose()
         {
             timer.Stop();
+            Application.ThreadException -= OnThreadException;
             Odma.Provider = null;
             Server.Stop();
             Environment.SetEnvironmentVariable("GARNERA_CLIENT_SETTINGS", null);
+        }
+
+        /// <summary>The add-in's DocManager, as the ribbon object holds it.</summary>
+        public DocManager Manager
+        {
+            get { return (DocManager)typeof(RibbonHelper).GetField("docMgr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Ribbon); }
+        }
+
+        public void AssertNoErrors()
+        {
+            Assert.DoesNotContain(Seen, s => s.StartsWith("exception"));
+        }
+
+        /// <summary>Like Office, an exception thrown out of add-in code is caught and recorded.</summary>
+        void OnThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
+        {
+            Seen.Add("exception: " + e.Exception);
         }
 
         /// <summary>The server's data file as it stands now.</summary>
