@@ -111,6 +111,28 @@ namespace GarneRa.Tests
             return Document(handle).Elements("version").Last().Value;
         }
 
+        /// <summary>Checks a document out offline through the client, as Open Offline does; gives its local copy.</summary>
+        public string CheckOutOffline(string title)
+        {
+            Interop.DSDOCOBJLib.DocObj d = new Interop.DSDOCOBJLib.DocObjClass();
+            Pick(title);
+            Assert.Equal(0, d.Select(1));
+            Assert.Equal(0, d.Open(0x20));
+            d.SaveAs(null);
+            d.Close();
+            return d.DocLocation;
+        }
+
+        /// <summary>Another user takes the lock of a document on the server.</summary>
+        public void LockAsBob(string handle)
+        {
+            using (WebClient web = new WebClient())
+            {
+                web.Headers["X-Token"] = "bob-token";
+                web.UploadData(Address + "client/lock/" + handle, new byte[0]);
+            }
+        }
+
         /// <summary>Queues the answer to the next modal dialog or message box.</summary>
         public World Then(Action<Form> answer)
         {
