@@ -322,6 +322,9 @@ namespace GarneRa
 
         public void OnDocMgmtInfo()
         {
+            if (!QueryDocInfo())
+                return;
+            System.Diagnostics.Process.Start(String.Format("{0}dsweb/ViewProps/{1}", GetServer().DocuShareAddress, _FileHandle));
         }
 
         public void OnRoute()

@@ -504,7 +504,7 @@ namespace GarneRa
                     // UploadOnSave is switched on only around this save so it also reaches the
                     // server.
                     this._DocObj.UploadOnSave = true;
-                    this._RealDoc.Save();
+                    this._DocObj.Save();
                     this._DocObj.UploadOnSave = false;
 
                     Object objreadOnly = false;

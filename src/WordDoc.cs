@@ -174,9 +174,6 @@ namespace GarneRa
                         objFileFormat = System.Type.Missing;
                     }
 
-                    // Save changes to document.
-                    _DocObj.Save();
-
                     // Set the title/author...
                     ((Microsoft.Office.Core.DocumentProperties)_RealDoc.BuiltInDocumentProperties)[Word.WdBuiltInProperty.wdPropertyTitle].Value = _DocObj.GetInfo(ODM_TITLETEXT);
                     ((Microsoft.Office.Core.DocumentProperties)_RealDoc.BuiltInDocumentProperties)[Word.WdBuiltInProperty.wdPropertyAuthor].Value = _DocObj.GetInfo(ODM_AUTHOR);
@@ -188,6 +185,9 @@ namespace GarneRa
                       ref missing, ref missing, ref missing, ref missing,
                       ref missing, ref missing, ref missing, ref missing,
                       ref missing, ref missing, ref missing, ref missing, ref missing);
+
+                    // Save changes to document.
+                    _DocObj.Save();
 
                     // Kept on the app so the next CheckInNew passes it back through SetInfo.
                     _OfficeApp.LastAccessInfo = _DocObj.GetInfo(DSDOC_SERVER_ACCESSINFO);

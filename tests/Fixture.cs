@@ -49,9 +49,9 @@ namespace GarneRa.Tests
             new XElement("client", new XAttribute("root", Path.Combine(Folder, "work")),
                 new XElement("server", new XAttribute("id", 1), new XAttribute("address", Address), new XAttribute("user", 1), new XAttribute("token", "alice-token")),
                 new XElement("profile", new XAttribute("key", @"DsNsx\MSOfficeDlgApps\Files\WINWORD.EXE"), new XAttribute("name", "DefaultFileTypes"),
-                    new XAttribute("editor", "MS Word 2007"), new XAttribute("value", "Word Document (*.docx); Word 97-2003 Document (*.doc)")),
+                    new XAttribute("editor", "MS Word 2007"), new XAttribute("value", "Word Document (*.docx); Rich Text Format (*.rtf); Plain Text (*.txt)")),
                 new XElement("profile", new XAttribute("key", @"DsNsx\MSOfficeDlgApps\Files\EXCEL.EXE"), new XAttribute("name", "DefaultFileTypes"),
-                    new XAttribute("editor", "MS Excel 2007"), new XAttribute("value", "Excel Workbook (*.xlsx); CSV (Comma delimited) (*.csv)")),
+                    new XAttribute("editor", "MS Excel 2007"), new XAttribute("value", "Excel Workbook (*.xlsx); Excel 97-2003 Workbook (*.xls); CSV (*.csv); Text (*.txt); XML Spreadsheet (*.xml); Web Page (*.htm)")),
                 new XElement("profile", new XAttribute("key", @"DsNsx\MSOfficeDlgApps\Files\POWERPNT.EXE"), new XAttribute("name", "DefaultFileTypes"),
                     new XAttribute("editor", "MS PowerPoint 2007"), new XAttribute("value", "PowerPoint Presentation (*.pptx)"))).Save(settings);
             Environment.SetEnvironmentVariable("GARNERA_CLIENT_SETTINGS", settings);
@@ -65,6 +65,7 @@ namespace GarneRa.Tests
         public World Start(StandInApplication app)
         {
             App = app;
+            app.HandlerFailed = e => Seen.Add("exception: " + e);
             Ribbon = (RibbonHelper)new ThisAddIn().Startup(app, Panes);
             return this;
         }
@@ -140,6 +141,17 @@ namespace GarneRa.Tests
             return this;
         }
 
+        /// <summary>Answers the new-document dialog: picks the format with this extension, then OK.</summary>
+        public World Format(string extension)
+        {
+            return Then(f =>
+            {
+                ComboBox formats = All<ComboBox>(f).Single();
+                formats.SelectedIndex = formats.Items.Cast<string>().ToList().FindIndex(i => i.EndsWith("(*" + extension + ")"));
+                ClickIn(f, "OK");
+            });
+        }
+
         /// <summary>Clicks the button with this caption.</summary>
         public World Click(string button)
         {
@@ -197,9 +209,9 @@ namespace GarneRa.Tests
         }
 
         /// <summary>Lets queued window messages (BeginInvoke) run until the condition holds.</summary>
-        public static void PumpUntil(Func<bool> condition)
+        public static void PumpUntil(Func<bool> condition, double seconds = 10)
         {
-            DateTime end = DateTime.Now.AddSeconds(10);
+            DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!condition() && DateTime.Now < end)
             {
                 Application.DoEvents();

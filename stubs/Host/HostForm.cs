@@ -65,6 +65,7 @@ namespace GarneRa.Host
             hostStrip.Items.Add("Close", null, delegate { CloseActive(); });
 
             App.AskSaveAsName = AskSaveAsName;
+            App.HandlerFailed = ShowError;
             App.DocumentsChanged += delegate { RefreshDocuments(); RefreshVisibility(null); };
             Panes.Changed += delegate { ShowPanes(); };
             list.SelectedIndexChanged += delegate

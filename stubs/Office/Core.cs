@@ -172,6 +172,24 @@ namespace Microsoft.Office.Core
 
         public abstract string Caption { get; }
 
+        /// <summary>Told of an exception thrown by an add-in's event handler, which Office swallows before going on.</summary>
+        public Action<Exception> HandlerFailed;
+
+        protected void Raise(Action handler)
+        {
+            try
+            {
+                handler();
+            }
+            catch (Exception e)
+            {
+                if (HandlerFailed != null)
+                    HandlerFailed(e);
+                else
+                    Console.Error.WriteLine(e);
+            }
+        }
+
         protected abstract StandInDocument CreateDocument();
         protected abstract string UntitledName { get; }
         protected abstract void RaiseOpen(StandInDocument doc);

@@ -55,14 +55,14 @@ namespace Microsoft.Office.Interop.Excel
         protected override void RaiseOpen(StandInDocument doc)
         {
             if (WorkbookOpen != null)
-                WorkbookOpen((Workbook)doc);
+                Raise(() => WorkbookOpen((Workbook)doc));
         }
 
         protected override bool RaiseBeforeSave(StandInDocument doc, ref bool saveAsUI)
         {
-            bool cancel = false;
+            bool cancel = false, ui = saveAsUI;
             if (WorkbookBeforeSave != null)
-                WorkbookBeforeSave((Workbook)doc, saveAsUI, ref cancel);
+                Raise(() => WorkbookBeforeSave((Workbook)doc, ui, ref cancel));
             return cancel;
         }
 
@@ -70,7 +70,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             bool cancel = false;
             if (WorkbookBeforeClose != null)
-                WorkbookBeforeClose((Workbook)doc, ref cancel);
+                Raise(() => WorkbookBeforeClose((Workbook)doc, ref cancel));
             return cancel;
         }
     }

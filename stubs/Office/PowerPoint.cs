@@ -58,14 +58,14 @@ namespace Microsoft.Office.Interop.PowerPoint
         protected override void RaiseOpen(StandInDocument doc)
         {
             if (PresentationOpen != null)
-                PresentationOpen((Presentation)doc);
+                Raise(() => PresentationOpen((Presentation)doc));
         }
 
         protected override bool RaiseBeforeSave(StandInDocument doc, ref bool saveAsUI)
         {
             bool cancel = false;
             if (PresentationBeforeSave != null)
-                PresentationBeforeSave((Presentation)doc, ref cancel);
+                Raise(() => PresentationBeforeSave((Presentation)doc, ref cancel));
             return cancel;
         }
 
@@ -73,7 +73,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         protected override bool RaiseBeforeClose(StandInDocument doc)
         {
             if (PresentationClose != null)
-                PresentationClose((Presentation)doc);
+                Raise(() => PresentationClose((Presentation)doc));
             return false;
         }
     }

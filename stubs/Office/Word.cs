@@ -60,14 +60,15 @@ namespace Microsoft.Office.Interop.Word
         protected override void RaiseOpen(StandInDocument doc)
         {
             if (DocumentOpen != null)
-                DocumentOpen((Document)doc);
+                Raise(() => DocumentOpen((Document)doc));
         }
 
         protected override bool RaiseBeforeSave(StandInDocument doc, ref bool saveAsUI)
         {
-            bool cancel = false;
+            bool cancel = false, ui = saveAsUI;
             if (DocumentBeforeSave != null)
-                DocumentBeforeSave((Document)doc, ref saveAsUI, ref cancel);
+                Raise(() => DocumentBeforeSave((Document)doc, ref ui, ref cancel));
+            saveAsUI = ui;
             return cancel;
         }
 
@@ -75,7 +76,7 @@ namespace Microsoft.Office.Interop.Word
         {
             bool cancel = false;
             if (DocumentBeforeClose != null)
-                DocumentBeforeClose((Document)doc, ref cancel);
+                Raise(() => DocumentBeforeClose((Document)doc, ref cancel));
             return cancel;
         }
     }
