@@ -19,11 +19,6 @@ namespace GarneRa.Host
         static readonly string[] RibbonIds = { "Microsoft.Word.Document", "Microsoft.Excel.Workbook", "Microsoft.PowerPoint.Presentation" };
         static readonly XNamespace CustomUI = "http://schemas.microsoft.com/office/2006/01/customui";
 
-        /// <summary>Shows a message box; tests may replace it so nothing waits for a user.</summary>
-        public static Func<string, string, MessageBoxButtons, DialogResult> Prompt = MessageBox.Show;
-        /// <summary>The last exception reported as "Add-in error" (type: message).</summary>
-        public static string LastError;
-
         readonly Dictionary<string, Button> buttons = new Dictionary<string, Button>();
         readonly Dictionary<string, XElement> buttonXml = new Dictionary<string, XElement>();
         readonly FlowLayoutPanel ribbonStrip = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = SystemColors.ControlLight };
@@ -95,12 +90,6 @@ namespace GarneRa.Host
         {
             Button b;
             return buttons.TryGetValue(id, out b) ? b : null;
-        }
-
-        /// <summary>Opens a local file (or ODMA name or URL) as File Open would.</summary>
-        public void OpenFile(string path)
-        {
-            Safely(() => App.OpenFile(path, false));
         }
 
         void BuildRibbon(string xml)
@@ -206,8 +195,7 @@ namespace GarneRa.Host
             while (e is TargetInvocationException && e.InnerException != null)
                 e = e.InnerException;
             Console.Error.WriteLine("Add-in error: " + e);
-            LastError = e.GetType().FullName + ": " + e.Message;
-            Prompt(LastError, "Add-in error", MessageBoxButtons.OK);
+            MessageBox.Show(e.GetType().FullName + ": " + e.Message, "Add-in error");
         }
 
         void SetStatus(string text)
@@ -269,7 +257,7 @@ namespace GarneRa.Host
             using (OpenFileDialog dlg = new OpenFileDialog())
             {
                 if (dlg.ShowDialog(this) == DialogResult.OK)
-                    OpenFile(dlg.FileName);
+                    Safely(() => App.OpenFile(dlg.FileName, false));
             }
         }
 
@@ -279,7 +267,7 @@ namespace GarneRa.Host
             if (doc == null)
                 return;
             DialogResult answer = doc.IsSaved ? DialogResult.No
-                : Prompt("Do you want to save the changes to " + doc.Name + "?", App.Caption, MessageBoxButtons.YesNoCancel);
+                : MessageBox.Show("Do you want to save the changes to " + doc.Name + "?", App.Caption, MessageBoxButtons.YesNoCancel);
             if (answer != DialogResult.Cancel)
                 Safely(() => App.CloseDocument(doc, answer == DialogResult.Yes));
         }

@@ -6,13 +6,13 @@ namespace GarneRa.Host
 {
     static class Program
     {
-        /// <summary>args[0]: word, excel or powerpoint; further arguments: files to open at start.</summary>
+        /// <summary>args[0]: word, excel or powerpoint.</summary>
         [STAThread]
         static void Main(string[] args)
         {
             if (args.Length < 1 || Array.IndexOf(HostForm.Kinds, args[0].ToLowerInvariant()) < 0)
             {
-                Console.Error.WriteLine("usage: GarneRa.Host word|excel|powerpoint [file...]");
+                Console.Error.WriteLine("usage: GarneRa.Host word|excel|powerpoint");
                 Environment.Exit(1);
             }
 
@@ -20,13 +20,7 @@ namespace GarneRa.Host
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += (sender, e) => HostForm.ShowError(e.Exception);
 
-            HostForm form = new HostForm(args[0].ToLowerInvariant());
-            form.Shown += delegate
-            {
-                for (int i = 1; i < args.Length; i++)
-                    form.OpenFile(System.IO.Path.GetFullPath(args[i]));
-            };
-            Application.Run(form);
+            Application.Run(new HostForm(args[0].ToLowerInvariant()));
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the document-management server: a small test/demo server, not the real product.
 using System;
+using System.Collections.Specialized;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace GarneRa.Server
     /// <summary>The /client/ API (token users) and the /dsweb/ and routing wizard pages.</summary>
     public partial class DocServer
     {
-        private Reply Client(string method, string[] parts, Dictionary<string, string> query, string body, XElement user)
+        private Reply Client(string method, string[] parts, NameValueCollection query, string body, XElement user)
         {
             string command = parts[0];
             string handle = parts.Length > 1 ? parts[1] : "";
@@ -60,10 +61,6 @@ namespace GarneRa.Server
                 {
                     return Xml(409, new XElement("lock", new XAttribute("holder", holder)));
                 }
-                if (!IsXmlText(body))
-                {
-                    return Text(400, "content holds characters that cannot be stored");
-                }
                 XElement version = AddVersion(doc, user, body);
                 Save();
                 return Xml(200, new XElement("version", version.Attribute("handle"), version.Attribute("number")));
@@ -79,20 +76,6 @@ namespace GarneRa.Server
                 return Xml(200, new XElement("lock", new XAttribute("holder", (string)doc.Attribute("lock"))));
             }
             return NotFound();
-        }
-
-        /// <summary>False when the text holds characters XML cannot carry (the data file could not be saved).</summary>
-        private static bool IsXmlText(string text)
-        {
-            try
-            {
-                XmlConvert.VerifyXmlChars(text ?? "");
-                return true;
-            }
-            catch (XmlException)
-            {
-                return false;
-            }
         }
 
         private static XElement DocumentInfo(XElement doc)
@@ -125,17 +108,9 @@ namespace GarneRa.Server
             return version;
         }
 
-        private Reply Create(Dictionary<string, string> query, string body, XElement user)
+        private Reply Create(NameValueCollection query, string body, XElement user)
         {
-            Func<string, string> arg = name =>
-            {
-                string value;
-                return query.TryGetValue(name, out value) ? value : "";
-            };
-            if (!IsXmlText(body + arg("title") + arg("author") + arg("filename") + arg("link")))
-            {
-                return Text(400, "content or arguments hold characters that cannot be stored");
-            }
+            Func<string, string> arg = name => query[name] ?? "";
             string author = arg("author").Length > 0 ? arg("author") : FullName(user);
             XElement doc = new XElement("document",
                 new XAttribute("handle", NextHandle("File")),

@@ -1,6 +1,7 @@
 // Stand-in for the document-management server: a small test/demo server, not the real product.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -96,18 +97,9 @@ namespace GarneRa.Server
                 {
                     body = r.ReadToEnd();
                 }
-                if (IsUnsizedPost(ctx.Request))
+                lock (sync)
                 {
-                    // Mono's listener has already answered such a request with 411 but still
-                    // hands it over; it must not change any state.
-                    reply = Text(411, "length required");
-                }
-                else
-                {
-                    lock (sync)
-                    {
-                        reply = Dispatch(ctx.Request, body);
-                    }
+                    reply = Dispatch(ctx.Request, body);
                 }
             }
             catch (Exception e)
@@ -141,20 +133,11 @@ namespace GarneRa.Server
             }
         }
 
-        private static bool IsUnsizedPost(HttpListenerRequest request)
-        {
-            string method = request.HttpMethod.ToUpperInvariant();
-            string encoding = request.Headers["Transfer-Encoding"] ?? "";
-            return (method == "POST" || method == "PUT")
-                && request.Headers["Content-Length"] == null
-                && encoding.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) < 0;
-        }
-
         private Reply Dispatch(HttpListenerRequest request, string body)
         {
             string method = request.HttpMethod.ToUpperInvariant();
             string path = request.Url.AbsolutePath;
-            Dictionary<string, string> query = ParseQuery(request.Url.Query);
+            NameValueCollection query = request.QueryString;
 
             if (path.StartsWith("/client/", StringComparison.Ordinal))
             {
@@ -175,9 +158,7 @@ namespace GarneRa.Server
             }
             if (method == "GET" && path == "/dscgi/ds.py/routing/routing_wizard_link.jsp")
             {
-                string docs;
-                query.TryGetValue("documents", out docs);
-                return RoutingWizard(docs ?? "", request.Headers["Cookie"]);
+                return RoutingWizard(query["documents"] ?? "", request.Headers["Cookie"]);
             }
             foreach (string verb in new[] { "PROPFIND", "PROPPATCH" })
             {
@@ -302,23 +283,6 @@ namespace GarneRa.Server
         private static string Esc(string s)
         {
             return WebUtility.HtmlEncode(s ?? "");
-        }
-
-        private static Dictionary<string, string> ParseQuery(string query)
-        {
-            Dictionary<string, string> result = new Dictionary<string, string>();
-            foreach (string part in query.TrimStart('?').Split('&'))
-            {
-                if (part.Length == 0)
-                {
-                    continue;
-                }
-                int eq = part.IndexOf('=');
-                string name = eq < 0 ? part : part.Substring(0, eq);
-                string value = eq < 0 ? "" : part.Substring(eq + 1);
-                result[Uri.UnescapeDataString(name.Replace('+', ' '))] = Uri.UnescapeDataString(value.Replace('+', ' '));
-            }
-            return result;
         }
 
         // ----- program -----
