@@ -104,7 +104,8 @@ namespace Interop.DSServerMap
 
         internal static Server Find(int id)
         {
-            return Servers().FirstOrDefault(s => s.InstanceId == id) ?? Servers().FirstOrDefault();
+            List<Server> servers = Servers();
+            return servers.FirstOrDefault(s => s.InstanceId == id) ?? servers.FirstOrDefault();
         }
 
         internal static string Profile(string key, string name)

@@ -224,15 +224,19 @@ namespace Microsoft.Office.Core
             return doc;
         }
 
+        /// <summary>The registered document manager's local file for an ODMA name; the document keeps that manager.</summary>
+        static string OdmaFileOf(StandInDocument doc, string name, bool readOnly)
+        {
+            doc.Provider = Odma.Provider;
+            if (doc.Provider == null)
+                throw new IOException("No document manager is registered for " + name);
+            return doc.Provider.OpenDocument(name, readOnly);
+        }
+
         string LocalFileOf(StandInDocument doc, string name, bool readOnly)
         {
             if (Odma.IsOdmaName(name))
-            {
-                doc.Provider = Odma.Provider;
-                if (doc.Provider == null)
-                    throw new IOException("No document manager is registered for " + name);
-                return doc.Provider.OpenDocument(name, readOnly);
-            }
+                return OdmaFileOf(doc, name, readOnly);
             if (name.StartsWith("http://") || name.StartsWith("https://"))
             {
                 string tmp = System.IO.Path.GetTempFileName();
@@ -293,12 +297,7 @@ namespace Microsoft.Office.Core
         void SaveAs(StandInDocument doc, string name)
         {
             if (Odma.IsOdmaName(name))
-            {
-                doc.Provider = Odma.Provider;
-                if (doc.Provider == null)
-                    throw new IOException("No document manager is registered for " + name);
-                doc.LocalFile = doc.Provider.OpenDocument(name, false);
-            }
+                doc.LocalFile = OdmaFileOf(doc, name, false);
             else
             {
                 doc.Provider = null;
