@@ -84,7 +84,10 @@ namespace GarneRa.Tests
                 Word.Document doc = ((Word.Application)w.App).ActiveDocument;
                 Assert.EndsWith(@"\DocuShare\Work\ODM\File-5\Document1.rtf", doc.FullName);
                 Assert.Equal("Minutes", w.LatestContent("File-5"));
+                Assert.Single(w.Document("File-5").Elements("version"));
+                Assert.Equal("Document1", (string)w.Document("File-5").Attribute("title"));
                 Assert.Equal("Document1", ((Microsoft.Office.Core.DocumentProperties)doc.BuiltInDocumentProperties)[Word.WdBuiltInProperty.wdPropertyTitle].Value);
+                Assert.Single(w.Seen);
                 Assert.NotNull(w.Manager.App.ActiveDSDocument);
 
                 doc.Text = "Minutes, amended";
@@ -101,12 +104,14 @@ namespace GarneRa.Tests
             using (World w = new World().Start(new PowerPoint.Application()))
             {
                 w.App.NewDocument().Text = "Slide 1";
-                w.Format(".pptx");
+                w.Format(".pptx").Type("Team plan");
                 w.Ribbon.OnSaveAs(null);
 
                 Assert.Equal(@"::ODMA\DsOdma\1-File-5.pptx", ((PowerPoint.Application)w.App).ActivePresentation.FullName);
-                Assert.Equal("Presentation1.pptx", (string)w.Document("File-5").Attribute("filename"));
+                Assert.Equal("Team plan", (string)w.Document("File-5").Attribute("title"));
+                Assert.Equal("Team plan.pptx", (string)w.Document("File-5").Attribute("filename"));
                 Assert.Equal("Slide 1", w.LatestContent("File-5"));
+                Assert.Single(w.Document("File-5").Elements("version"));
             }
         }
 

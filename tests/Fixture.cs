@@ -152,6 +152,16 @@ namespace GarneRa.Tests
             });
         }
 
+        /// <summary>Answers the entry prompt: types the title, then OK.</summary>
+        public World Type(string title)
+        {
+            return Then(f =>
+            {
+                All<TextBox>(f).Single().Text = title;
+                ClickIn(f, "OK");
+            });
+        }
+
         /// <summary>Clicks the button with this caption.</summary>
         public World Click(string button)
         {

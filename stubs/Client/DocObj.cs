@@ -55,6 +55,7 @@ namespace Interop.DSDOCOBJLib
         bool modify;
         int locked;
         bool? savedUploads;
+        bool noEntryPrompt;
         LocalCopy copy;
 
         Server GetServer()
@@ -84,7 +85,11 @@ namespace Interop.DSDOCOBJLib
                         savedUploads = Uploads;
                     Uploads = action == -10;
                     break;
+                case -16: // no entry prompt on SaveAs
+                    noEntryPrompt = true;
+                    break;
                 case -8: // restore settings
+                    noEntryPrompt = false;
                     if (savedUploads != null)
                         Uploads = savedUploads.Value;
                     savedUploads = null;
@@ -157,25 +162,23 @@ namespace Interop.DSDOCOBJLib
                 yield return new KeyValuePair<string, string>(m.Groups[1].Value.Trim(), m.Groups[2].Value);
         }
 
-        /// <summary>The new-document dialog: a title and, with the file-type selector, a format.</summary>
+        /// <summary>The new-document dialog, shown with the file-type selector only: a format.</summary>
         public int New(int flags, string editorId, string reserved)
         {
-            TextBox title = new TextBox { Text = GetInfo(ODM_TITLETEXT), Dock = DockStyle.Top };
-            ComboBox format = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Bottom,
-                Visible = (flags & DSODM_SELDOC_ENABLEFILETYPESELECTOR) != 0 };
+            modify = (flags & ODM_MODIFYMODE) != 0;
+            if ((flags & DSODM_SELDOC_ENABLEFILETYPESELECTOR) == 0)
+                return 0;
+            ComboBox format = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
             string types = GetInfo(DSDOC_USERFILETYPES);
             List<KeyValuePair<string, string>> formats = Formats(types.Length > 0 ? types : Settings.EditorFileTypes(editorId)).ToList();
             foreach (KeyValuePair<string, string> f in formats)
                 format.Items.Add(f.Key + " (*" + f.Value + ")");
             if (formats.Count > 0)
                 format.SelectedIndex = 0;
-            if (!ClientDialog.Ask("New document", title, format))
+            if (!ClientDialog.Ask("New document", format))
                 return ODM_E_CANCEL;
-            if (title.Text.Length > 0)
-                info[ODM_TITLETEXT] = title.Text;
-            if (format.Visible && format.SelectedIndex >= 0)
+            if (format.SelectedIndex >= 0)
                 chosenExt = formats[format.SelectedIndex].Value;
-            modify = (flags & ODM_MODIFYMODE) != 0;
             return 0;
         }
 
@@ -234,7 +237,8 @@ namespace Interop.DSDOCOBJLib
 
         /// <summary>
         /// With an editor id, creates the document on the server from the info set before (title,
-        /// author, extension, source content link); with null, records the open copy as offline.
+        /// author, extension, source content link), after the entry prompt for the title unless
+        /// it was switched off (Cancel gives ODM_E_CANCEL); with null, records the open copy as offline.
         /// </summary>
         public int SaveAs(string editorId)
         {
@@ -246,7 +250,11 @@ namespace Interop.DSDOCOBJLib
                 return 0;
             }
             string ext = chosenExt ?? (GetInfo(DSDOC_USERFILEEXT).Length > 0 ? GetInfo(DSDOC_USERFILEEXT) : GetInfo(ODM_TYPE));
-            string title = GetInfo(ODM_TITLETEXT);
+            TextBox entry = new TextBox { Text = GetInfo(ODM_TITLETEXT), Dock = DockStyle.Fill };
+            if (!noEntryPrompt && !ClientDialog.Ask("Document title", entry))
+                return ODM_E_CANCEL;
+            string title = entry.Text.Length > 0 ? entry.Text : GetInfo(ODM_TITLETEXT);
+            info[ODM_TITLETEXT] = title;
             string name = Path.GetFileNameWithoutExtension(title) + ext;
             string answer;
             string query = string.Format("client/create?title={0}&author={1}&filename={2}&link={3}", Uri.EscapeDataString(title),

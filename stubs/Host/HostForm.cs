@@ -264,12 +264,8 @@ namespace GarneRa.Host
         void CloseActive()
         {
             StandInDocument doc = App.ActiveStandInDocument;
-            if (doc == null)
-                return;
-            DialogResult answer = doc.IsSaved ? DialogResult.No
-                : MessageBox.Show("Do you want to save the changes to " + doc.Name + "?", App.Caption, MessageBoxButtons.YesNoCancel);
-            if (answer != DialogResult.Cancel)
-                Safely(() => App.CloseDocument(doc, answer == DialogResult.Yes));
+            if (doc != null)
+                Safely(() => App.CloseDocument(doc, null));
         }
 
         string AskSaveAsName(StandInDocument doc)

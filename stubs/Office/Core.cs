@@ -328,15 +328,24 @@ namespace Microsoft.Office.Core
         }
 
         /// <summary>
-        /// Raises before-close (Cancel keeps the document open); saveChanges true saves first,
-        /// otherwise unsaved changes are dropped. Returns false when the close was cancelled.
+        /// Raises before-close (Cancel keeps the document open); saveChanges true saves first, false
+        /// drops unsaved changes, null asks about them only after the add-in had its turn (Cancel
+        /// keeps the document open). Returns false when the close was cancelled.
         /// </summary>
-        public bool CloseDocument(StandInDocument doc, bool saveChanges)
+        public bool CloseDocument(StandInDocument doc, bool? saveChanges)
         {
             doc.CheckOpen();
             if (RaiseBeforeClose(doc))
                 return false;
-            if (saveChanges && !doc.IsSaved)
+            if (saveChanges == null && !doc.IsSaved)
+            {
+                System.Windows.Forms.DialogResult answer = System.Windows.Forms.MessageBox.Show("Do you want to save the changes to " + doc.Name + "?",
+                    Caption, System.Windows.Forms.MessageBoxButtons.YesNoCancel);
+                if (answer == System.Windows.Forms.DialogResult.Cancel)
+                    return false;
+                saveChanges = answer == System.Windows.Forms.DialogResult.Yes;
+            }
+            if (saveChanges == true && !doc.IsSaved)
                 SaveDocument(doc);
             docs.Remove(doc);
             doc.Closed = true;

@@ -23,7 +23,7 @@ namespace GarneRa.Server
             }
             if (method == "POST" && command == "create" && parts.Length == 1)
             {
-                return Create(query, body, user);
+                return Create(query, user);
             }
             if (parts.Length != 2)
             {
@@ -48,7 +48,7 @@ namespace GarneRa.Server
             }
             if (method == "GET" && command == "content")
             {
-                return Text(200, CurrentVersion(doc).Value);
+                return Text(200, CurrentVersion(doc)?.Value ?? "");
             }
             if (method == "GET" && command == "versions")
             {
@@ -108,7 +108,8 @@ namespace GarneRa.Server
             return version;
         }
 
-        private Reply Create(NameValueCollection query, string body, XElement user)
+        /// <summary>A created document has no version until its first upload.</summary>
+        private Reply Create(NameValueCollection query, XElement user)
         {
             Func<string, string> arg = name => query[name] ?? "";
             string author = arg("author").Length > 0 ? arg("author") : FullName(user);
@@ -130,7 +131,6 @@ namespace GarneRa.Server
             {
                 data.Root.Add(doc);
             }
-            AddVersion(doc, user, body);
             Save();
             return Xml(200, DocumentInfo(doc));
         }
@@ -165,7 +165,7 @@ namespace GarneRa.Server
         {
             XElement doc = Find("document", handle);
             XElement version = doc != null ? CurrentVersion(doc) : FindVersion(handle);
-            return version == null ? NotFound() : Text(200, version.Value);
+            return doc == null && version == null ? NotFound() : Text(200, version?.Value ?? "");
         }
 
         private Reply ViewProps(string handle)
