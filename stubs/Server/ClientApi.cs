@@ -48,7 +48,7 @@ namespace GarneRa.Server
             }
             if (method == "GET" && command == "content")
             {
-                return Text(200, CurrentVersion(doc)?.Value ?? "");
+                return GetContent(handle);
             }
             if (method == "GET" && command == "versions")
             {
