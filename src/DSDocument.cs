@@ -167,7 +167,8 @@ namespace GarneRa
         }
 
         /// <summary>
-        /// Built once from the server address. It stays null while the map id is 0.
+        /// Built once from the server address. It stays null while the map id is 0 or its server is
+        /// not registered.
         /// </summary>
         public string ServerURL
         {
@@ -177,7 +178,8 @@ namespace GarneRa
                 if (_ServerURL == null && _DSServerMapId != 0)
                 {
                     Server svr = GetServer();
-                    _ServerURL = svr.DocuShareAddress + "dscgi/ds.py/";
+                    if (svr != null)
+                        _ServerURL = svr.DocuShareAddress + "dscgi/ds.py/";
                 }
                 return _ServerURL;
             }
@@ -244,7 +246,7 @@ namespace GarneRa
 
         /// <summary>
         /// Stops offline mode inside a direct session, which is always closed afterwards. Discarded
-        /// is set whatever the outcome, so OfflineMode becomes false even after a failure.
+        /// is set only on success, so OfflineMode stays true after a failure.
         /// </summary>
         public void UnCheckOut()
         {
@@ -269,7 +271,7 @@ namespace GarneRa
             string strMsg = obj.GetResourceString("SDK", (nRet == 0) ? IDS_OFC2007_UNCHKOUT_OK : IDS_OFC2007_UNCHKOUT_NOK);
             MessageBox.Show(strMsg, strCaption);
              
-            _Discarded = true;
+            _Discarded = (nRet == 0);
         }
 
         public void Save()
@@ -322,14 +324,14 @@ namespace GarneRa
 
         public void OnDocMgmtInfo()
         {
-            if (!QueryDocInfo())
+            if (!QueryDocInfo() || GetServer() == null)
                 return;
             System.Diagnostics.Process.Start(String.Format("{0}dsweb/ViewProps/{1}", GetServer().DocuShareAddress, _FileHandle));
         }
 
         public void OnRoute()
         {
-            if (!QueryDocInfo())
+            if (!QueryDocInfo() || ServerURL == null)
                 return;
             string strCookie = GetCookie();
 
@@ -375,8 +377,7 @@ namespace GarneRa
 
         /// <summary>
         /// Succeeds at once when the id is already known. Otherwise it queries up to three times,
-        /// 100 ms apart; a later attempt can overwrite an earlier success with 0. A failed query is
-        /// never repeated.
+        /// 100 ms apart, until one finds the document. A failed query is never repeated.
         /// </summary>
         private bool QueryDocInfo()
         {
@@ -385,7 +386,7 @@ namespace GarneRa
                 return true;
             if (_Queried)
                 return false;
-            for (int ii = 0; ii < 3; ii++)
+            for (int ii = 0; ii < 3 && _DSServerMapId == 0; ii++)
             {
                 if (ii > 0)
                     System.Threading.Thread.Sleep(100);

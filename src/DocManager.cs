@@ -271,23 +271,27 @@ namespace GarneRa
 
         /// <summary>
         /// Runs on a worker thread. It only posts RenderTaskPanes back to the control's thread,
-        /// because the panes must be built on the thread that owns the control.
+        /// because the panes must be built on the thread that owns the control, and then the
+        /// control's disposal, which runs after the rendering.
         /// </summary>
         private void RenderTaskPanesAsync(object obj)
         {
             DelegateData data = (DelegateData) obj;
             data.delegateControl.BeginInvoke(new MyDelegate(RenderTaskPanes), data.DSDoc);
+            data.delegateControl.BeginInvoke(new System.Windows.Forms.MethodInvoker(data.delegateControl.Dispose));
         }
 
         /// <summary>
         /// Adds one top-docked pane per routing task, keyed by task id. If the same document is
         /// rendered twice, the repeated id makes AddTaskPane throw. GetDocumentRouting returns null
-        /// when the document cannot be identified on the server.
+        /// when the document cannot be identified on the server, and no pane is added.
         /// </summary>
         private void RenderTaskPanes(DSDocument dsDoc)
         {
             dsDoc.TaskPanes = _TaskPanes;
             DocumentRouting docRouting = dsDoc.GetDocumentRouting();
+            if (docRouting == null)
+                return;
 
             RoutingTaskCollection tasks = docRouting.GetRoutingTasks();
             foreach (RoutingTask task in tasks)
@@ -484,8 +488,9 @@ namespace GarneRa
             {
                 string strInfoOk = obj.GetResourceString("SDK", IDS_OFC2007_ROUTE_OK);
                 System.Windows.Forms.MessageBox.Show(strInfoOk, strCaption);
-                // The pane is removed on any successful response, even for a comment-only update.
-                doc.RemoveTaskPane(nTaskId);
+                // The pane is removed only with its task; after a comment-only update it stays.
+                if (bRemoveTask)
+                    doc.RemoveTaskPane(nTaskId);
             }
             else
             {

@@ -205,7 +205,7 @@ namespace GarneRa
                         wb.Saved = true;
                         this.UpdateRealDoc(wb);
                         this._IsOpened = true;
-                        this._DocObj.GetInfo(OfficeDoc.DSDOC_SERVER_ACCESSINFO);
+                        this._OfficeApp.LastAccessInfo = this._DocObj.GetInfo(OfficeDoc.DSDOC_SERVER_ACCESSINFO);
                     }
                 }
             }
@@ -286,11 +286,11 @@ namespace GarneRa
             }
             if (this._IsOpened)
             {
-                // Without a new version the server document is just closed. A workbook still dirty
-                // here, such as a read-only one, is saved and uploaded first.
+                // Without a new version the server document is just closed. A writable workbook
+                // still dirty here is saved and uploaded first; a read-only one never is.
                 if (!didCheckInVersion)
                 {
-                    if (!this._RealDoc.Saved)
+                    if (!this._RealDoc.Saved && !this._RealDoc.ReadOnly)
                     {
                         this.Save();
                         this._DocObj.Save();
@@ -348,6 +348,13 @@ namespace GarneRa
                         "SDK",
                         ExcelDoc.IDS_FILEFORMATLIST_EXCEL2007);
             
+            // A server copy left open by an earlier CheckOut or SaveAs is closed before a new one
+            // is made.
+            if (this._IsOpened)
+            {
+                this._DocObj.Close();
+                this._IsOpened = false;
+            }
             this._DocObj = new Interop.DSDOCOBJLib.DocObjClass();
             // This is the current file's extension, for example ".xlsx" for "Book1.xlsx", or empty
             // for an unsaved "Book1". It is passed on as the user's file extension.
@@ -396,9 +403,9 @@ namespace GarneRa
                 this._DocObj.Open(OfficeDoc.ODM_MODIFYMODE);
                 String strSaveAsExt = this._DocObj.GetInfo(OfficeDoc.ODM_TYPE);
                 this._OfficeApp.AddDoc(this._DocObj.DocLocation, new DSExcelDocument(this._OfficeApp, this));
-                // Ordinal means the comparison is case-sensitive, so paths that differ only in
-                // case still take the save-and-reopen route.
-                if (!xlWb.FullName.Equals(this._DocObj.DocLocation, StringComparison.Ordinal))
+                // Paths that differ only in case name the same file, so they take the same-path
+                // route below.
+                if (!xlWb.FullName.Equals(this._DocObj.DocLocation, StringComparison.OrdinalIgnoreCase))
                 {
                     if (strSaveAsExt.Equals(".csv", StringComparison.OrdinalIgnoreCase))
                     {
@@ -485,6 +492,7 @@ namespace GarneRa
                     // Keeps the refreshed access cookie on the app so later SaveAs calls can reuse
                     // the server session.
                     this._OfficeApp.LastAccessInfo = this._DocObj.GetInfo(OfficeDoc.DSDOC_SERVER_ACCESSINFO);
+                    this._DocObj.Activate(OfficeDoc.DSODM_ACTION_RESTORESETTINGS);
                     return result;
                 }
                 else if (this._DocObj.FileHandle != 0)

@@ -49,7 +49,7 @@ namespace GarneRa
             int iFrames = 0;
             object oFrames = (object)iFrames;
 
-            // The reply is written to a new temp file, which this method never deletes.
+            // The reply is written to a new temp file, which this method deletes once read.
             string strTempFileName =
                 Path.GetTempFileName();
 
@@ -69,21 +69,22 @@ namespace GarneRa
 						   );
 
 			DSMOVERS mover = DSMOVERS.DSM_HTTP_UTF8_XMLPOST;
-            // Only a DS_START_INITIATED status waits for completion; any other status falls
-            // through and the temp file is read as it stands.
+            // Only a DS_START_INITIATED status waits for completion; a DS_START_COMPLETE status is
+            // read at once, and any other status is a failure.
             int nStatus = gateway.InitiatePost((int)mover, ref Uri, ref oFrames, strURL, null, null, strTempFileName); 
             if (nStatus == (int)DSSTARTSTATUS.DS_START_INITIATED)
 			{
 				nStatus = gateway.AwaitCompletion();
-				if (nStatus != (int)DSSTARTSTATUS.DS_START_COMPLETE)
-				{
-					return null;
-				}
+			}
+			if (nStatus != (int)DSSTARTSTATUS.DS_START_COMPLETE)
+			{
+				File.Delete(strTempFileName);
+				return null;
 			}
 
-            // The reader keeps the temp file open until the caller disposes the returned
-            // XmlReader.
-            StreamReader reader = File.OpenText(strTempFileName);
+            // The reply is read whole, so the temp file can go at once.
+            StringReader reader = new StringReader(File.ReadAllText(strTempFileName));
+            File.Delete(strTempFileName);
 
             return XmlReader.Create(reader);
         }

@@ -348,8 +348,7 @@ namespace GarneRa
         }
 
 		/// <summary>
-		/// Always returns true; a duplicate name keeps the existing entry and the ArgumentException
-		/// is swallowed.
+		/// Returns false when the name is already tracked; the existing entry is kept.
 		/// </summary>
 		public bool AddDoc(string strFullName, DSDocument dsDoc)
 		{
@@ -361,6 +360,7 @@ namespace GarneRa
 			}
 			catch (ArgumentException)
 			{
+				bAdded = false;
 			}
 
 			return bAdded;

@@ -95,8 +95,9 @@ namespace GarneRa
                 missing
             );
 
-            // Maps the dialog result to 0 when handled and -1 otherwise.
-            return bDlgHandled ? 0 : -1;
+            // Maps the dialog result to -1 when handled and 0 otherwise, as the Word and PowerPoint
+            // dialogs return it.
+            return bDlgHandled ? -1 : 0;
         }
 
         public override DSDocument NewDoc(System.Object doc, string strFullName)

@@ -121,30 +121,36 @@ namespace GarneRa
             result = objDocObj.SetInfo(OfficeDoc.DSDOC_USERFILEEXT, ext);
         
             // A direct session is opened before New and closed below on every path, even when New
-            // or SaveAs fails.
+            // or SaveAs fails or the presentation's save throws.
             result = objDocObj.Activate(OfficeDoc.DSODM_ACTION_OPENDIRECTSESSION);
-            result = objDocObj.New(OfficeDoc.ODM_MODIFYMODE | DSODM_SELDOC_ENABLEFILETYPESELECTOR, EDITOR_ID, "");
-            if (result == 0)
+            try
             {
-                result = objDocObj.SaveAs(EDITOR_ID);
+                result = objDocObj.New(OfficeDoc.ODM_MODIFYMODE | DSODM_SELDOC_ENABLEFILETYPESELECTOR, EDITOR_ID, "");
                 if (result == 0)
                 {
-                    string strExt = objDocObj.GetInfo(OfficeDoc.ODM_TYPE);
-                    PpSaveAsFileType formatType;
-                    if (strExt.Equals(".pptx", StringComparison.OrdinalIgnoreCase))
-                        formatType = PpSaveAsFileType.ppSaveAsOpenXMLPresentation;
-                    else
-                        formatType = PpSaveAsFileType.ppSaveAsPresentation;
+                    result = objDocObj.SaveAs(EDITOR_ID);
+                    if (result == 0)
+                    {
+                        string strExt = objDocObj.GetInfo(OfficeDoc.ODM_TYPE);
+                        PpSaveAsFileType formatType;
+                        if (strExt.Equals(".pptx", StringComparison.OrdinalIgnoreCase))
+                            formatType = PpSaveAsFileType.ppSaveAsOpenXMLPresentation;
+                        else
+                            formatType = PpSaveAsFileType.ppSaveAsPresentation;
 
-                    this._OfficeApp.LastAccessInfo = objDocObj.GetInfo(OfficeDoc.DSDOC_SERVER_ACCESSINFO);
-                    // The presentation is saved to the path given by DocId. The third argument is
-                    // msoFalse so fonts are not embedded.
-                    this._RealDoc.SaveAs(objDocObj.DocId, formatType, MsoTriState.msoFalse);
+                        this._OfficeApp.LastAccessInfo = objDocObj.GetInfo(OfficeDoc.DSDOC_SERVER_ACCESSINFO);
+                        // The presentation is saved to the path given by DocId. The third argument is
+                        // msoFalse so fonts are not embedded.
+                        this._RealDoc.SaveAs(objDocObj.DocId, formatType, MsoTriState.msoFalse);
+                    }
                 }
             }
-            objDocObj.Activate(OfficeDoc.DSODM_ACTION_CLOSEDIRECTSESSION);
-            // The editor id is set after the session closes, on both success and failure.
-            objDocObj.SetInfo(DSDOC_EDITORID, EDITOR_ID);
+            finally
+            {
+                objDocObj.Activate(OfficeDoc.DSODM_ACTION_CLOSEDIRECTSESSION);
+                // The editor id is set after the session closes, on both success and failure.
+                objDocObj.SetInfo(DSDOC_EDITORID, EDITOR_ID);
+            }
 
             return result;
         }

@@ -39,6 +39,7 @@ namespace GarneRa
             if (null != subkey)
             {
                 bDocuShareSubmenu = Convert.ToBoolean(subkey.GetValue("UseDocuShareSubmenu", false));
+                subkey.Close();
             }
             else
             {
@@ -175,7 +176,7 @@ namespace GarneRa
             }
             else if (string.Equals(strName, "OpenOffline") || string.Equals(strName, "SaveAsNewVersion"))
             {
-                return docMgr.App.SupportsOffline();
+                return (null != app) && app.SupportsOffline();
             }
             else if (string.Equals(strName, "UnCheckOut"))
             {

@@ -144,12 +144,13 @@ namespace GarneRa
 
         /// <summary>
         /// Applies one field command's values to tasks already created by ParseGetTasks. A task id
-        /// not in the dictionary makes the indexer throw KeyNotFoundException.
+        /// not in the dictionary is passed over.
         /// </summary>
         private bool ParseAndUpdateTask(Dictionary<int, RoutingTask> tasks)
         {
-            // Read to first task
-            reader.ReadToFollowing("task");
+            // Read to first task; a command without one leaves the reader on its end tag.
+            if (false == reader.ReadToDescendant("task"))
+                return true;
             
             // Each pass handles one task element and leaves the reader after its end tag, which
             // lets ReadToNextSibling find the next task.
@@ -221,7 +222,7 @@ namespace GarneRa
                 }
 
                 reader.ReadEndElement();
-                if (-1 != nTaskId)
+                if (-1 != nTaskId && tasks.ContainsKey(nTaskId))
                 {
                     tasks[nTaskId].Update(dict);
                 }
@@ -301,8 +302,9 @@ namespace GarneRa
         /// </summary>
         private bool ParseGetTasks(Dictionary<int, RoutingTask> tasks)
         {
-            // Read to first task
-            reader.ReadToFollowing("task");
+            // Read to first task; a command without one leaves the reader on its end tag.
+            if (false == reader.ReadToDescendant("task"))
+                return true;
 
             do
             {

@@ -104,11 +104,12 @@ namespace GarneRa
                     string strDueDate = pair.Value as string;
                     // An empty due date keeps the previous value, MaxValue by default. ParseExact
                     // throws on any other layout, e.g. "2020-05-01T13:00:00Z" parses but
-                    // "2020-05-01" does not. With a null provider it uses the current culture, and
-                    // the Z is a literal, so the result's Kind is Unspecified.
+                    // "2020-05-01" does not. The value is UTC whatever the current culture, and is
+                    // kept as local time.
                     if (strDueDate.Length > 0)
                     {
-                        _DueDate = DateTime.ParseExact(strDueDate, "yyyy-MM-ddTHH:mm:ssZ", null);
+                        _DueDate = DateTime.ParseExact(strDueDate, "yyyy-MM-ddTHH:mm:ssZ",
+                            System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal);
                     }
                 }
                 else if (pair.Key.Equals("body"))

@@ -89,6 +89,12 @@ namespace GarneRa
             HelperObj dsHelper = new HelperObjClass();
             string strUserFileTypes = dsHelper.GetResourceString("SDK", IDS_FILEFORMATLIST_WORD2007);
 
+            // A server copy left open by an earlier CheckInNew is closed before a new one is made.
+            if (_IsOpened)
+            {
+                _DocObj.Close();
+                _IsOpened = false;
+            }
             _DocObj = new DocObjClass();
 
             // Create a New document

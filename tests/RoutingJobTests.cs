@@ -89,7 +89,7 @@ namespace GarneRa.Tests
                 Assert.Equal("", (string)Task(w, 2).Attribute("status"));
                 Assert.Equal("Next week", (string)Task(w, 2).Attribute("comment"));
                 Assert.Equal("true", (string)Task(w, 2).Attribute("private"));
-                Assert.DoesNotContain(host.Panes, p => p.Title == "Workflow: Review the budget");
+                Assert.Contains(host.Panes, p => p.Title == "Workflow: Review the budget");
             }
         }
 
@@ -126,6 +126,12 @@ namespace GarneRa.Tests
                 Assert.Equal("Document Management Add-in: Your response could not be sent.", w.Seen[1]);
                 Assert.Equal(2, host.Panes.Count);
                 Assert.Equal("", (string)Task(w, 1).Attribute("status"));
+
+                w.Server.Stop();
+                w.Click("OK");
+                Press(pane, "Approve");
+                Assert.Equal("Document Management Add-in: Your response could not be sent.", w.Seen[2]);
+                Assert.Equal(2, host.Panes.Count);
             }
         }
 
@@ -170,6 +176,24 @@ namespace GarneRa.Tests
                     web.Headers[System.Net.HttpRequestHeader.Cookie] = form.Cookie;
                     Assert.Contains("signed in as Alice Adams", web.DownloadString(wizard));
                 }
+            }
+        }
+
+        [Fact]
+        public void RouteAndInfoDoNothingOnceTheDocumentsServerIsNoLongerRegistered()
+        {
+            using (World w = new World())
+            using (HostForm host = OpenInWord(w, "Quarterly report"))
+            {
+                string settings = Environment.GetEnvironmentVariable("GARNERA_CLIENT_SETTINGS");
+                XElement client = XElement.Load(settings);
+                client.Element("server").SetAttributeValue("id", 2);
+                client.Save(settings);
+                host.RibbonButton("Route").PerformClick();
+                host.RibbonButton("DocMgmtInfo").PerformClick();
+
+                Assert.Empty(Application.OpenForms.OfType<RoutingForm>());
+                Assert.Single(w.Seen);
             }
         }
     }

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using System.Xml;
 using Interop.DSServerMap;
 using Xunit;
 using Word = Microsoft.Office.Interop.Word;
@@ -25,12 +28,41 @@ namespace GarneRa.Tests
                 Assert.Equal(new[] { 1, 2 }, t.Select(x => x.TaskId));
                 Assert.Equal(new[] { "Bob Brown", "Bob Brown" }, t.Select(x => x.Owner));
                 Assert.Equal(new[] { "Approval", "Review" }, t.Select(x => x.TaskType));
-                Assert.Equal(new DateTime(2026, 12, 20, 17, 0, 0), t[0].DueDate);
+                Assert.Equal(new DateTime(2026, 12, 20, 17, 0, 0, DateTimeKind.Utc).ToLocalTime(), t[0].DueDate);
                 Assert.Equal(DateTime.MaxValue, t[1].DueDate);
                 Assert.Equal("Please check the figures.", t[1].Body);
                 Assert.Equal(new[] { "File-1", "File-2" }, t[0].Documents.Select(d => d.Handle));
                 Assert.Equal(w.Address, t[0].Documents.Url);
             }
+        }
+
+        /// <summary>Parses a reply with the add-in's parser on a worker, which must end within five seconds.</summary>
+        static Dictionary<int, RoutingTask> Parse(string prop)
+        {
+            string reply = "<?xml version=\"1.0\" ?>\n<multistatus>\n <response>\n  <propstat>\n   <prop>\n" + prop
+                + "\n   </prop>\n   <status>HTTP/1.1 200 OK</status>\n  </propstat>\n </response>\n</multistatus>";
+            Type parser = typeof(RoutingTask).Assembly.GetType("GarneRa.RoutingResponseParser");
+            object p = Activator.CreateInstance(parser, XmlReader.Create(new StringReader(reply)));
+            Dictionary<int, RoutingTask> tasks = new Dictionary<int, RoutingTask>();
+            Task<object> parse = Task.Run(() => parser.GetMethod("Parse").Invoke(p, new object[] { tasks }));
+            Assert.True(parse.Wait(5000));
+            Assert.True((bool)parse.Result);
+            return tasks;
+        }
+
+        [Fact]
+        public void ParserPassesOverCommandsWithoutTasksAndFieldsOfTasksItDidNotList()
+        {
+            Assert.Empty(Parse("    <gettasks>\n    </gettasks>"));
+
+            Dictionary<int, RoutingTask> tasks = Parse(
+                "    <gettasks>\n     <task>\n      <taskid>7</taskid>\n      <requesttype>notice</requesttype>\n     </task>\n"
+                + "     <task>\n      <taskid>8</taskid>\n      <requesttype>request</requesttype>\n     </task>\n    </gettasks>\n"
+                + "    <gettasktypes>\n     <task>\n      <taskid>7</taskid>\n      <tasktype>Information</tasktype>\n     </task>\n"
+                + "     <task>\n      <taskid>8</taskid>\n      <tasktype>Approval</tasktype>\n     </task>\n    </gettasktypes>\n"
+                + "    <gettaskowners>\n    </gettaskowners>");
+            Assert.Equal(new[] { 8 }, tasks.Keys);
+            Assert.Equal("Approval", tasks[8].TaskType);
         }
 
         [Fact]
