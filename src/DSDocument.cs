@@ -324,9 +324,12 @@ namespace GarneRa
 
         public void OnDocMgmtInfo()
         {
-            if (!QueryDocInfo() || GetServer() == null)
+            if (!QueryDocInfo())
                 return;
-            System.Diagnostics.Process.Start(String.Format("{0}dsweb/ViewProps/{1}", GetServer().DocuShareAddress, _FileHandle));
+            Server svr = GetServer();
+            if (svr == null)
+                return;
+            System.Diagnostics.Process.Start(String.Format("{0}dsweb/ViewProps/{1}", svr.DocuShareAddress, _FileHandle));
         }
 
         public void OnRoute()
