@@ -238,7 +238,7 @@ namespace GarneRa
         {
             foreach (KeyValuePair<int, CustomTaskPane> paneEntry in panes)
             {
-                CustomTaskPane panel = (CustomTaskPane) paneEntry.Value;
+                CustomTaskPane panel = paneEntry.Value;
                 _TaskPanes.Remove(panel);
             }
             panes.Clear();

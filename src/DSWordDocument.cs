@@ -13,7 +13,6 @@ namespace GarneRa
             Document wdoc = doc as Document;
         
             officeDoc = new WordDoc(app, wdoc);
-            string n = officeDoc.FullName;
         }
 
         public DSWordDocument(OfficeApp app, string strFullName) : base(app)

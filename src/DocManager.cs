@@ -369,7 +369,7 @@ namespace GarneRa
                 if (pgm.Length > 0)
                 {
                     string arg = String.Format("-InvokeMonCmd:{0:d}", IDM_DSMON_OPEN_WINDOW);
-                    System.Diagnostics.Process monitor = System.Diagnostics.Process.Start(pgm, arg);
+                    System.Diagnostics.Process.Start(pgm, arg);
                 }
             }
             catch (Exception)

@@ -463,7 +463,6 @@ namespace GarneRa
                         this._DocObj.Save();
 
                         Object objreadOnly = false;
-                        Object objTrue = false;
                         Microsoft.Office.Interop.Excel.Application xlsapp = this._OfficeApp.RealApp as Microsoft.Office.Interop.Excel.Application;
                         Microsoft.Office.Interop.Excel.Workbook wb = xlsapp.Workbooks.Open(this._DocObj.DocLocation,
                             objDefault,
@@ -477,7 +476,7 @@ namespace GarneRa
                             objDefault,
                             objDefault,
                             objDefault,
-                            objTrue,
+                            objFalse,
                             objDefault,
                             objDefault);
                         wb.Title = this._DocObj.GetInfo(OfficeDoc.ODM_TITLETEXT);
@@ -516,7 +515,6 @@ namespace GarneRa
                     this._DocObj.UploadOnSave = false;
 
                     Object objreadOnly = false;
-                    Object objTrue = false;
                     Microsoft.Office.Interop.Excel.Application xlsapp = this._OfficeApp.RealApp as Microsoft.Office.Interop.Excel.Application;
                     Microsoft.Office.Interop.Excel.Workbook wb = xlsapp.Workbooks.Open(this._DocObj.DocLocation,
                         objDefault,
@@ -530,7 +528,7 @@ namespace GarneRa
                         objDefault,
                         objDefault,
                         objDefault,
-                        objTrue,
+                        objFalse,
                         objDefault,
                         objDefault);
                     wb.Title = this._DocObj.GetInfo(OfficeDoc.ODM_TITLETEXT);

@@ -38,16 +38,11 @@ namespace GarneRa
 
         public XmlReader Submit(string strURL, string strRequestURI)
         {
-			//
-			// Obtain the UserHandle for this server
-			//
-            string strUserHandle = server.UserHandle.ToString();
-
             // InitiatePost takes the URI and frame count by reference, so both are boxed into
             // locals first.
             object Uri = strRequestURI;
             int iFrames = 0;
-            object oFrames = (object)iFrames;
+            object oFrames = iFrames;
 
             // The reply is written to a new temp file, which this method deletes once read.
             string strTempFileName =

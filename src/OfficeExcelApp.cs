@@ -127,7 +127,7 @@ namespace GarneRa
         public override System.Object Open(string docLocation, bool isReadOnly, out string strFullName)
         {
             System.Object missing = System.Reflection.Missing.Value;
-            System.Object oReadOnly = (System.Object)isReadOnly;
+            System.Object oReadOnly = isReadOnly;
             // Only the file name and read-only flag are set; the other fourteen arguments stay at
             // Excel defaults.
             Excel.Workbook wb = _app.Workbooks.Open(docLocation,

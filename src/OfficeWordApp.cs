@@ -99,8 +99,8 @@ namespace GarneRa
         public override System.Object Open(string docLocation, bool isReadOnly, out string strFullName)
         {
             System.Object missing = System.Reflection.Missing.Value;
-            System.Object docLoc = (System.Object)docLocation;
-            System.Object oReadOnly = (System.Object)isReadOnly;
+            System.Object docLoc = docLocation;
+            System.Object oReadOnly = isReadOnly;
             // Only the file name and read-only flag are set; the remaining fourteen by-reference
             // arguments use Word defaults.
             Word.Document doc = _app.Documents.Open(ref docLoc, ref missing,

@@ -142,12 +142,9 @@ namespace GarneRa
                 yield return kvp.Value;
         }
 
-        /// <summary>
-        /// The cast is a no-op, since the generic enumerator already implements IEnumerator.
-        /// </summary>
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)GetEnumerator();
+            return GetEnumerator();
         }
 
 
