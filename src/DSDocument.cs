@@ -317,8 +317,8 @@ namespace GarneRa
 
             StoreClass store = new StoreClass();
             store.Load();
-            object x = _DSServerMapId;
-            Server svr = store.Find(ref x, (int) (SVRMAP_COMPARE_INSTANCEID | SVRMAP_FIND_NOBLANKSVR));
+            object objServerMapId = _DSServerMapId;
+            Server svr = store.Find(ref objServerMapId, (int) (SVRMAP_COMPARE_INSTANCEID | SVRMAP_FIND_NOBLANKSVR));
             return svr;
         }
 
@@ -369,8 +369,8 @@ namespace GarneRa
         {
             StoreClass store = new StoreClass();
             store.Load();
-            object x = _DSServerMapId;
-            Server svr = store.Find(ref x, (int) (SVRMAP_COMPARE_INSTANCEID | SVRMAP_FIND_NOBLANKSVR));
+            object objServerMapId = _DSServerMapId;
+            Server svr = store.Find(ref objServerMapId, (int) (SVRMAP_COMPARE_INSTANCEID | SVRMAP_FIND_NOBLANKSVR));
             if (svr == null)
                 return "";
 

@@ -244,7 +244,7 @@ namespace GarneRa
         /// <summary>
         /// Signature used to marshal RenderTaskPanes through Control.BeginInvoke.
         /// </summary>
-        private delegate void MyDelegate(DSDocument dsDoc);
+        private delegate void RenderTaskPanesDelegate(DSDocument dsDoc);
 
         /// <summary>
         /// Carries the document and the marshalling control to the worker thread, because
@@ -277,7 +277,7 @@ namespace GarneRa
         private void RenderTaskPanesAsync(object obj)
         {
             DelegateData data = (DelegateData) obj;
-            data.delegateControl.BeginInvoke(new MyDelegate(RenderTaskPanes), data.DSDoc);
+            data.delegateControl.BeginInvoke(new RenderTaskPanesDelegate(RenderTaskPanes), data.DSDoc);
             data.delegateControl.BeginInvoke(new System.Windows.Forms.MethodInvoker(data.delegateControl.Dispose));
         }
 
@@ -458,17 +458,17 @@ namespace GarneRa
 
 
             string strRelUrl = String.Format("PROPPATCH/User-{0}", nUserHandle);
-            string _strStatus = "";
+            string strStatusElement = "";
             if (strStatus.Length > 0)
-                _strStatus = String.Format("<status>{0}</status>", strStatus);
-            string _strPrivate = (bIsPrivate) ? "<isprivate/>" : "";
+                strStatusElement = String.Format("<status>{0}</status>", strStatus);
+            string strPrivateElement = (bIsPrivate) ? "<isprivate/>" : "";
 
             // Builds the task element. The comment is XML-escaped; the status is one of the fixed
             // strings above. Example: task 42 approved gives
             // <task><taskid>42</taskid><status>Approved</status><comment>…</comment></task>,
             // wrapped in removetask.
             string strAction =  String.Format("<task><taskid>{0}</taskid>{1}<comment>{2}</comment>{3}</task>",
-                nTaskId, _strStatus, System.Security.SecurityElement.Escape(strComment), _strPrivate);
+                nTaskId, strStatusElement, System.Security.SecurityElement.Escape(strComment), strPrivateElement);
 
             strAction = (bRemoveTask)
                 ? String.Format("<removetask>{0}</removetask>", strAction)

@@ -29,7 +29,7 @@ namespace GarneRa
         String GetRoutingStatus();
 
         // Generic user controls may need info about currently opened, etc... DocuShare documents
-        void AddDocument(string name, string handle, string url, bool b);
+        void AddDocument(string name, string handle, string url, bool bIsThisDocument);
 
         /// <summary>
         /// Raised when the user clicks a task; the string carries the routing response.

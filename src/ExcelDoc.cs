@@ -370,14 +370,14 @@ namespace GarneRa
             // The content link is made for the active workbook, which may not be the same as
             // _RealDoc. Its SaveAttribs value is sent to the server as a link id.
             Object objLink = objHlpr.CreateSourceContentLink(xlWb, "Excel.Workbook");
-            Object result3 = objLink.GetType().InvokeMember(
+            Object objSaveAttribs = objLink.GetType().InvokeMember(
                 "SaveAttribs",
                 BindingFlags.InvokeMethod,
                 null,
                 objLink,
                 null
                 );
-            int saveattribs = Convert.ToInt32(result3);
+            int saveattribs = Convert.ToInt32(objSaveAttribs);
 
             result = this._DocObj.SetInfo(OfficeDoc.DSDOC_SERVER_ACCESSINFO, this._OfficeApp.LastAccessInfo);                
             result = this._DocObj.SetInfo(OfficeDoc.DSDOC_SRCCONTENTLINKID, saveattribs.ToString());

@@ -36,11 +36,11 @@ namespace GarneRa
 			return true;
 		}
 
-        public XmlReader Submit(string strURL, string strRequestURI)
+        public XmlReader Submit(string strURL, string strContent)
         {
-            // InitiatePost takes the URI and frame count by reference, so both are boxed into
+            // InitiatePost takes the content and frame count by reference, so both are boxed into
             // locals first.
-            object Uri = strRequestURI;
+            object objContent = strContent;
             int iFrames = 0;
             object oFrames = iFrames;
 
@@ -66,7 +66,7 @@ namespace GarneRa
 			DSMOVERS mover = DSMOVERS.DSM_HTTP_UTF8_XMLPOST;
             // Only a DS_START_INITIATED status waits for completion; a DS_START_COMPLETE status is
             // read at once, and any other status is a failure.
-            int nStatus = gateway.InitiatePost((int)mover, ref Uri, ref oFrames, strURL, null, null, strTempFileName); 
+            int nStatus = gateway.InitiatePost((int)mover, ref objContent, ref oFrames, strURL, null, null, strTempFileName); 
             if (nStatus == (int)DSSTARTSTATUS.DS_START_INITIATED)
 			{
 				nStatus = gateway.AwaitCompletion();

@@ -144,14 +144,14 @@ namespace GarneRa
         /// </summary>
         public void OnOpenOffline()
         {
-            Interop.DSDOCOBJLib.DocObj err = new Interop.DSDOCOBJLib.DocObjClass();
-            long hr = err.Activate(DSODM_ACTION_OPENDIRECTSESSION);
+            Interop.DSDOCOBJLib.DocObj docObj = new Interop.DSDOCOBJLib.DocObjClass();
+            long hr = docObj.Activate(DSODM_ACTION_OPENDIRECTSESSION);
 
-            hr = err.SetInfo(DSDOC_SERVER_ACCESSINFO, _LastAccessInfo);
+            hr = docObj.SetInfo(DSDOC_SERVER_ACCESSINFO, _LastAccessInfo);
 
-            hr = err.SetInfo(DSDOC_USERFILETYPES, GetUserFileTypes(_EDITOR_FILENAME));
+            hr = docObj.SetInfo(DSDOC_USERFILETYPES, GetUserFileTypes(_EDITOR_FILENAME));
 
-            hr = err.Select(
+            hr = docObj.Select(
                 ODM_MODIFYMODE |
                 DSODM_SELDOC_DISABLEMODESEL |
                 DSODM_SELDOC_DISABLEAPPSEL
@@ -160,29 +160,29 @@ namespace GarneRa
             {
                 bool bModifyMode = false;
 
-                hr = err.Open(DSODM_OPEN_OFFLINE_DOC);
+                hr = docObj.Open(DSODM_OPEN_OFFLINE_DOC);
                 if (hr == 0)
                 {
                     // Modify mode is set only when the document reports no lock; it is then passed
                     // to Open as the read-only flag.
-                    if (err.IsLocked == 0)
+                    if (docObj.IsLocked == 0)
                     {
                         bModifyMode = true;
                     }
 
-                    hr = err.SaveAs(null);
+                    hr = docObj.SaveAs(null);
                 }
 
                 // The document object is closed whether or not Open and SaveAs succeeded.
-                err.Close();
+                docObj.Close();
 
                 if (hr == 0)
                 {
-                    Interop.DSUtilityLib.HelperObj p = new Interop.DSUtilityLib.HelperObjClass();
+                    Interop.DSUtilityLib.HelperObj objHelper = new Interop.DSUtilityLib.HelperObjClass();
                     string strCaption =
-						p.GetResourceString("SDK", IDS_DOCUSHARE_CAPTION);
+						objHelper.GetResourceString("SDK", IDS_DOCUSHARE_CAPTION);
 					string strMessage =
-						p.GetResourceString("SDK", IDS_MSG_CHECKOUTOFFLINE);
+						objHelper.GetResourceString("SDK", IDS_MSG_CHECKOUTOFFLINE);
 
 					System.Windows.Forms.MessageBox.Show(
 						strMessage
@@ -194,16 +194,16 @@ namespace GarneRa
 					//or context menu
                     _bOpenedOfflineFromMenu = true;
                     string strFullName;
-					this.Open(err.DocLocation, bModifyMode, out strFullName);
+					this.Open(docObj.DocLocation, bModifyMode, out strFullName);
                     _bOpenedOfflineFromMenu = false;
                 }
             }
 
             // The session is always closed and the editor id written back, even after a failed
             // selection.
-            hr = err.Activate(DSODM_ACTION_CLOSEDIRECTSESSION);
+            hr = docObj.Activate(DSODM_ACTION_CLOSEDIRECTSESSION);
 
-            hr = err.SetInfo(DSDOC_EDITORID, _EDITOR_ID);
+            hr = docObj.SetInfo(DSDOC_EDITORID, _EDITOR_ID);
         }
 
         public virtual System.Object RealApp
@@ -261,14 +261,14 @@ namespace GarneRa
 
                         if (hr != ODM_E_CANCEL)
                         {
-                            Interop.DSUtilityLib.HelperObj p =
+                            Interop.DSUtilityLib.HelperObj objHelper =
                                 new Interop.DSUtilityLib.HelperObjClass();
                             string strCaption =
-						        p.GetResourceString("SDK", IDS_DOCUSHARE_CAPTION);
+						        objHelper.GetResourceString("SDK", IDS_DOCUSHARE_CAPTION);
                             if (hr == 0)
                             {
                                 string strMessage =
-						            p.GetResourceString("SDK", IDS_MSG_ONSAVE_KEEPLOCK);
+						            objHelper.GetResourceString("SDK", IDS_MSG_ONSAVE_KEEPLOCK);
 
 						        DialogResult dResult = MessageBox.Show(
                             			strMessage
@@ -288,7 +288,7 @@ namespace GarneRa
                             else
                             {
 						        string strMessage =
-							        p.GetResourceString("SDK", IDS_MSG_ONSAVEFAIL_KEEPLOCK);
+							        objHelper.GetResourceString("SDK", IDS_MSG_ONSAVEFAIL_KEEPLOCK);
 
 						        MessageBox.Show(
 							        strMessage
@@ -372,7 +372,7 @@ namespace GarneRa
         /// </summary>
         protected static string GetUserFileTypes(string appFileName)
         {
-            Interop.DSUtilityLib.HelperObj p =
+            Interop.DSUtilityLib.HelperObj objHelper =
                 new Interop.DSUtilityLib.HelperObjClass();
 
 			string strRegFile =
@@ -382,7 +382,7 @@ namespace GarneRa
 			// Expect the value to be stored as  REG_SZ DefaultFileTypes
 			//
 			string strUserFileTypes =
-				p.get_ProfileString(strRegFile, "DefaultFileTypes");
+				objHelper.get_ProfileString(strRegFile, "DefaultFileTypes");
 
             return strUserFileTypes;
         }

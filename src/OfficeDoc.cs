@@ -272,11 +272,11 @@ namespace GarneRa
                     bool matches = false;
                     if (comparisonMethod == ItemComparisonMethod.DocID)
                     {
-                        object missing = "DSWIP";
-                        object missing2 = System.Type.Missing;
+                        object objGroup = "DSWIP";
+                        object missing = System.Type.Missing;
                         // The item's "OdmaDocId" property is read with "DSWIP" as the second
                         // argument. If that call yields null, the ToString call below throws.
-                        object oDocId = item.get_LocalProp("OdmaDocId", ref missing, ref missing2);
+                        object oDocId = item.get_LocalProp("OdmaDocId", ref objGroup, ref missing);
                         matches = strNativeFileName.Equals(oDocId.ToString(), StringComparison.OrdinalIgnoreCase);
                     }
                     else
@@ -330,11 +330,11 @@ namespace GarneRa
             // handle depends on the server.
             Store store = new StoreClass();
             store.Load();
-            object missing = strMachineAndPath;
+            object objAddress = strMachineAndPath;
             // The lookup compares by server address and passes the no-blank-server flag. The
             // combined value 0x80000002 is above int.MaxValue, so the unchecked cast gives a
             // negative int that keeps the same bit pattern.
-            Server server = store.Find(ref missing,
+            Server server = store.Find(ref objAddress,
                 (int)(SVRMAP_COMPARE_DSADDR | SVRMAP_FIND_NOBLANKSVR));
             // An InstanceId of 0 is treated as having no usable server map, and the method then
             // returns false.

@@ -67,36 +67,36 @@ namespace GarneRa
 
         public override void OnOpenOnline()
         {
-            Interop.DSDOCOBJLib.DocObj err = new Interop.DSDOCOBJLib.DocObjClass();
+            Interop.DSDOCOBJLib.DocObj docObj = new Interop.DSDOCOBJLib.DocObjClass();
             // Access info and file types are set before the direct session opens, the reverse of
             // the Word order.
-            long hr = err.SetInfo(DSDOC_SERVER_ACCESSINFO, _LastAccessInfo);
+            long hr = docObj.SetInfo(DSDOC_SERVER_ACCESSINFO, _LastAccessInfo);
 
-            hr = err.SetInfo(DSDOC_USERFILETYPES, GetUserFileTypes(_EDITOR_FILENAME));
+            hr = docObj.SetInfo(DSDOC_USERFILETYPES, GetUserFileTypes(_EDITOR_FILENAME));
 
-            hr = err.Activate(DSODM_ACTION_OPENDIRECTSESSION);
+            hr = docObj.Activate(DSODM_ACTION_OPENDIRECTSESSION);
 
             // Select with no flags leaves the mode choice to the user; the chosen mode is read
             // back below.
-            hr = err.Select(0);
+            hr = docObj.Select(0);
             if (hr == 0)
             {
-                _LastAccessInfo = err.GetInfo(DSDOC_SERVER_ACCESSINFO);
+                _LastAccessInfo = docObj.GetInfo(DSDOC_SERVER_ACCESSINFO);
 
                 //If document is opened in ModifyMode, open it again online.
-                bool bReadOnly = !err.GetInfo(DSDOC_FILEOPENMODE).Equals("ModifyMode");
+                bool bReadOnly = !docObj.GetInfo(DSDOC_FILEOPENMODE).Equals("ModifyMode");
 
                 //Open the doc online
                 string strFullName;
-				this.Open(err.DocId, bReadOnly, out strFullName);
+				this.Open(docObj.DocId, bReadOnly, out strFullName);
             }
 
-            hr = err.Activate(DSODM_ACTION_CLOSEDIRECTSESSION);
+            hr = docObj.Activate(DSODM_ACTION_CLOSEDIRECTSESSION);
 
             //
             // Update the editor id stored on the server
             //
-            hr = err.SetInfo(DSDOC_EDITORID, _EDITOR_ID);
+            hr = docObj.SetInfo(DSDOC_EDITORID, _EDITOR_ID);
         }
 
         public override System.Object Open(string docLocation, bool isReadOnly, out string strFullName)

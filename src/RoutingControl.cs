@@ -76,11 +76,11 @@ namespace GarneRa
             this.SizeChanged += new EventHandler(UserControl_SizeChanged);
         }
 	
-	    public void AddDocument(string name, string handle, string url, bool b)
+	    public void AddDocument(string name, string handle, string url, bool bIsThisDocument)
 	    {
-		    // Documents flagged with b are not listed. Each listed one rebuilds the narrative so
+		    // The pane's own document is not listed. Each listed one rebuilds the narrative so
 		    // its link appears once the list is non-empty.
-		    if (b == false)
+		    if (bIsThisDocument == false)
 		    {
 			    // No separator is inserted, so url must already end with a slash.
 			    string link = string.Format("{0}dsweb/ViewProps/{1}", url, handle);

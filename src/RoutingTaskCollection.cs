@@ -46,10 +46,10 @@ namespace GarneRa
             string strRequestURI = String.Format("PROPFIND/User-{0}", iUser);
             string strRequestBody = "<?xml version=\"1.0\" ?><propfind><prop><gettasks/></prop></propfind>";
             XmlReader xmlResp = gr.Submit(strRequestURI, strRequestBody);
-            RoutingResponseParser Parser = new RoutingResponseParser(xmlResp);
+            RoutingResponseParser parser = new RoutingResponseParser(xmlResp);
             // The parser fills this dictionary, and the later responses are parsed into the same
             // entries.
-            Parser.Parse(myTasks);
+            parser.Parse(myTasks);
             if (myTasks.Count == 0)
                 return;
 
@@ -69,8 +69,8 @@ namespace GarneRa
                     "<?xml version=\"1.0\" ?><propfind><prop><gettaskdocuments>{0}</gettaskdocuments></prop></propfind>",
                      strTasks);
                 xmlResp = gr.Submit(strRequestURI, strRequestBody);
-                Parser = new RoutingResponseParser(xmlResp);
-                Parser.Parse(myTasks);
+                parser = new RoutingResponseParser(xmlResp);
+                parser.Parse(myTasks);
             }
 
             // Eliminate tasks that don't contain the current document
@@ -130,8 +130,8 @@ namespace GarneRa
                 strRequestBody = String.Format("<?xml version=\"1.0\" ?><propfind><prop>{0}</prop></propfind>",
                                                 strEmbed);
                 xmlResp = gr.Submit(strRequestURI, strRequestBody);
-                Parser = new RoutingResponseParser(xmlResp);
-                Parser.Parse(myTasks);
+                parser = new RoutingResponseParser(xmlResp);
+                parser.Parse(myTasks);
             }
 
         }

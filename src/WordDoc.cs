@@ -103,14 +103,14 @@ namespace GarneRa
             if (0 == lRetVal)
             {
                 // This special type is used for both Word and Powerpoint.
-                IHelperObjEx dsHelper2 = dsHelper as IHelperObjEx;
+                IHelperObjEx dsHelperEx = dsHelper as IHelperObjEx;
                 // The link object comes back as a plain object, so its id is read late-bound
                 // through InvokeMember.
-                object objSourceContentLink = dsHelper2.CreateSourceContentLink(_RealDoc, "Word.Document");
+                object objSourceContentLink = dsHelperEx.CreateSourceContentLink(_RealDoc, "Word.Document");
 
                 // Get the link id that will represent our document.
-                object m_returnVal = objSourceContentLink.GetType().InvokeMember("SaveAttribs", BindingFlags.InvokeMethod, null, objSourceContentLink, null);
-                var conId = Convert.ToInt32(m_returnVal);
+                object objSaveAttribs = objSourceContentLink.GetType().InvokeMember("SaveAttribs", BindingFlags.InvokeMethod, null, objSourceContentLink, null);
+                var conId = Convert.ToInt32(objSaveAttribs);
                 var extension = Path.GetExtension(_RealDoc.Name);
                 
                 // Set attributes...
