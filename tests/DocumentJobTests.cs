@@ -10,7 +10,7 @@ using Word = Microsoft.Office.Interop.Word;
 
 namespace GarneRa.Tests
 {
-    /// <summary>J3 Open Offline, J4 Save As, J5 Save As New Version, J6 Undo Checkout, J8 Version History, J9 Info.</summary>
+    /// <summary>Open Offline, Save As, Save As New Version, Undo Checkout, Version History, Info.</summary>
     public class DocumentJobTests
     {
         static Word.Document OpenOnline(World w, string title)

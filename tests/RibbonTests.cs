@@ -10,7 +10,7 @@ using Word = Microsoft.Office.Interop.Word;
 
 namespace GarneRa.Tests
 {
-    /// <summary>J1: the add-in loads in the host, with its ribbon, labels, images and visibility rules.</summary>
+    /// <summary>The add-in loads in the host, with its ribbon, labels, images and visibility rules.</summary>
     public class RibbonTests
     {
         static readonly XNamespace UI = "http://schemas.microsoft.com/office/2006/01/customui";

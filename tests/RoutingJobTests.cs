@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GarneRa.Tests
 {
-    /// <summary>J11 answer a task from its pane, J12 the other documents of a task, J7 Route.</summary>
+    /// <summary>Answer a task from its pane, the other documents of a task, Route.</summary>
     public class RoutingJobTests
     {
         static HostForm OpenInWord(World w, string title)

@@ -11,7 +11,7 @@ using Word = Microsoft.Office.Interop.Word;
 
 namespace GarneRa.Tests
 {
-    /// <summary>The rules J2 and J10 rest on: the server-document test, the routing parser, the due text.</summary>
+    /// <summary>The rules open and the task panes rest on: the server-document test, the routing parser, the due text.</summary>
     public class RoutingRuleTests
     {
         [Fact]
